@@ -38,8 +38,7 @@ internal static class DownManMagnet
     {
         IntPtr pointer = GetProcAddress(library, name);
         if (pointer == IntPtr.Zero) throw new InvalidDataException("解析组件缺少接口。");
-        Delegate value = Marshal.GetDelegateForFunctionPointer(pointer, typeof(T));
-        return value as T;
+        return Marshal.GetDelegateForFunctionPointer(pointer, typeof(T)) as T;
     }
 
     private static void Check(uint code)
